@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -78,7 +79,7 @@ public partial class SettingsView : UserControl
     {
         LogsPanel.IsVisible = !LogsPanel.IsVisible;
         if (LogsPanel.IsVisible)
-            LogsBox.Text = string.Join('\n', LogStore.Snapshot());
+            LogsBox.Text = string.Concat(LogStore.Snapshot().Select(line => line + "\n"));
     }
 
     private void AppendLogLine(string line)
