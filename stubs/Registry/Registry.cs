@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using GalraRen.Desktop.Core;
 
 namespace Microsoft.Win32;
 
@@ -17,10 +18,7 @@ internal static class Registry
 
 internal sealed class RegistryKey : IDisposable
 {
-    private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(
-            Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-        "GalraRen", "registry.json");
+    private static readonly string FilePath = Path.Combine(AppSettings.Folder, "registry.json");
 
     private readonly string _path;
     private readonly bool _writable;
@@ -70,7 +68,7 @@ internal sealed class RegistryKey : IDisposable
 
     private static void Save(Dictionary<string, Dictionary<string, JsonElement>> keys)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        Directory.CreateDirectory(AppSettings.Folder);
         File.WriteAllText(FilePath, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
