@@ -279,7 +279,7 @@ public partial class AccountView : UserControl
 
         // Cleared only after a successful fetch.
         DevicesList.Children.Clear();
-        foreach (var device in devices.Devices)
+        foreach (var device in devices.Devices ?? [])
         {
             // Every row shares one flag: unbinding is allowed only while RemovalsLeft > 0.
             DevicesList.Children.Add(BuildDeviceRow(device, devices.RemovalsLeft > 0));
@@ -288,7 +288,7 @@ public partial class AccountView : UserControl
         // For 2 devices, a limit of 3 and 1 removal left: "2 из 3 устройств · осталось 1 отвязок в
         // этом месяце".
         DevicesFooterText.Text =
-            $"{devices.Devices.Length} из {devices.Limit} устройств · осталось {devices.RemovalsLeft} отвязок в этом месяце";
+            $"{devices.Devices?.Length ?? 0} из {devices.Limit} устройств · осталось {devices.RemovalsLeft} отвязок в этом месяце";
     }
 
     private Border BuildDeviceRow(DeviceView device, bool canRemove)

@@ -118,7 +118,8 @@ api.MapGet("/devices", (HttpRequest request) =>
         if (Signed(request) is not { } account) return Error(401, "Сессия истекла, войдите снова");
         var s = account.Subscription;
         var limit = s is null ? 0 : s.Allowance.Devices + s.ExtraDevices;
-        return Results.Json(new DevicesResponse(account.Devices.ToArray(), limit, account.RemovalsLeft));
+        // "devices": null in the state file sends no device list, as DevicesResponse allows.
+        return Results.Json(new DevicesResponse(account.Devices?.ToArray()!, limit, account.RemovalsLeft));
     }
 });
 

@@ -107,6 +107,10 @@ public class AccountViewTests
         await Until(() => list.Children.Count == 1);
         Assert.Equal("1 из 3 устройств · осталось 0 отвязок в этом месяце", footer.Text);
         Assert.False(list.Children[0].ButtonWith("Отвязать").IsEnabled);
+
+        // The portal sends no device list for this account.
+        view = await SignedIn("none@example.com");
+        await Until(() => view.Named<TextBlock>("DevicesFooterText").Text == "0 из 0 устройств · осталось 3 отвязок в этом месяце");
     }
 
     [AvaloniaFact]

@@ -93,7 +93,7 @@ public static class TestApp
           { "email": "expired@example.com", "password": "password123", "verified": true,
             "subscription": { "status": "active", "expiresAt": "2020-01-01T00:00:00Z",
               "allowance": { "devices": 3, "trafficGb": 100 } } },
-          { "email": "none@example.com", "password": "password123", "verified": true },
+          { "email": "none@example.com", "password": "password123", "verified": true, "devices": null },
           { "email": "devices@example.com", "password": "password123", "verified": true, "removalsLeft": 1,
             "subscription": { "status": "active", "expiresAt": "2099-06-01T00:00:00Z",
               "allowance": { "devices": 3, "trafficGb": 100 } },
