@@ -3,7 +3,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Diag = System.Diagnostics.Process;
+using System.Diagnostics;
 using Microsoft.Win32;
 using GalraRen.Desktop.Core;
 
@@ -109,7 +109,7 @@ public partial class SettingsView : UserControl
     /// UseShellExecute is required for a URL to open in the default browser on .NET.
     /// </summary>
     private static void OpenUrl(string url) =>
-        Diag.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
     private void OnResetClick(object? sender, RoutedEventArgs e)
     {
