@@ -29,25 +29,24 @@ public static class ApiClient
 
     private sealed record ErrorResponse(string? Error);
 
-    public static async Task<AccountInfo> LoginAsync(string email, string password, bool remember)
-    {
-        var auth = (await SendAsync<AuthResponse>(HttpMethod.Post, "/auth/login", new { email, password }))!;
-        _token = auth.Token;
-        if (remember) SessionStore.Save(auth.Token);
-        else SessionStore.Clear();
-        return auth.Account;
-    }
+    public static Task<AccountInfo> LoginAsync(string email, string password, bool remember) =>
+        SignInAsync("/auth/login", new { email, password }, remember);
 
     /// <summary>On success the portal mails a 6-digit code for VerifyEmailAsync.</summary>
     public static Task RegisterAsync(string email, string password) =>
         SendAsync<object>(HttpMethod.Post, "/auth/register", new { email, password });
 
     /// <summary>A confirmed address signs in at once, and the session is remembered.</summary>
-    public static async Task<AccountInfo> VerifyEmailAsync(string email, string code)
+    public static Task<AccountInfo> VerifyEmailAsync(string email, string code) =>
+        SignInAsync("/auth/verify", new { email, code }, remember: true);
+
+    /// <summary>Keeps the new session's token; a session not remembered also forgets an older remembered one.</summary>
+    private static async Task<AccountInfo> SignInAsync(string path, object body, bool remember)
     {
-        var auth = (await SendAsync<AuthResponse>(HttpMethod.Post, "/auth/verify", new { email, code }))!;
+        var auth = (await SendAsync<AuthResponse>(HttpMethod.Post, path, body))!;
         _token = auth.Token;
-        SessionStore.Save(auth.Token);
+        if (remember) SessionStore.Save(auth.Token);
+        else SessionStore.Clear();
         return auth.Account;
     }
 
