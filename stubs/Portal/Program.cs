@@ -24,11 +24,14 @@ IResult Error(int status, string message) => Results.Json(new { error = message 
 Account? Find(string? email) =>
     state.Accounts.Find(a => string.Equals(a.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
 
-Account? Signed(HttpRequest request)
+string? Token(HttpRequest request)
 {
     var header = request.Headers.Authorization.ToString();
-    return header.StartsWith("Bearer ") ? state.Accounts.Find(a => a.Tokens.Contains(header[7..])) : null;
+    return header.StartsWith("Bearer ") ? header["Bearer ".Length..] : null;
 }
+
+Account? Signed(HttpRequest request) =>
+    Token(request) is { } token ? state.Accounts.Find(a => a.Tokens.Contains(token)) : null;
 
 // A subscription past its expiry reads "expired", whatever status the state file gives.
 AccountInfo Info(Account a) => new(a.Email,
@@ -97,7 +100,7 @@ api.MapPost("/auth/logout", (HttpRequest request) =>
     lock (gate)
     {
         if (Signed(request) is not { } account) return Error(401, "Сессия истекла, войдите снова");
-        account.Tokens.Remove(request.Headers.Authorization.ToString()[7..]);
+        account.Tokens.Remove(Token(request)!);
         Save();
         return Results.NoContent();
     }
